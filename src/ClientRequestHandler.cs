@@ -64,7 +64,7 @@ namespace BRIVONOR.Toolchain.Extension.Services.Wasm
                                     WasmMessageUtil.PackComPortStatusR(connectPort, (int)ComPortStatusType.DISCONNECTED, out data);
                                     if (data != null)
                                         _service.DataBackEvent(this, CommPlugin.UIMessageUtil.PackResponse(_service.ServiceId,
-                                            (ushort)Functionalities.UPLOAD_COMMPORT_STATUS, CommPlugin.UIMessageUtil.RES_OK, true, data));
+                                            (ushort)MessageType.ComPortStatus, CommPlugin.UIMessageUtil.RES_OK, true, data));
                                     _logger.Error("COM disconnected!");
 
                                 }
@@ -90,7 +90,7 @@ namespace BRIVONOR.Toolchain.Extension.Services.Wasm
                                         WasmMessageUtil.PackComPortStatusR(connectPort, (int)ComPortStatusType.RECONNECTED,out data);
                                         if (data != null)
                                             _service.DataBackEvent(this, CommPlugin.UIMessageUtil.PackResponse(_service.ServiceId,
-                                                (ushort)Functionalities.UPLOAD_COMMPORT_STATUS, CommPlugin.UIMessageUtil.RES_OK, true, data));
+                                                (ushort)MessageType.ComPortStatus, CommPlugin.UIMessageUtil.RES_OK, true, data));
                                         _logger.Error("COM reconnected!");
                                     }
                                 }

@@ -212,7 +212,7 @@ namespace BRIVONOR.Toolchain.Extension.Services.Wasm
                 code = DeviceMessageUtil.ParseHeadBody(decodedFunResponse, out myFunctionAnswer, out nextHandleDatas, ref msgType);
 
                 //继续解析结果
-                if (code == ParseCode.SUCC_BODY || code == ParseCode.MORE_FULL_BODY)
+                if (code == ParseCode.FULL_BODY || code == ParseCode.MORE_FULL_BODY)
                 {
                     _logger.Info("Start to parse data [" + msgType.ToString() + "]");
                     OnDeviceResponse(DeviceMessageUtil.StreamModel.FUN_MODEL, myFunctionAnswer);
@@ -263,7 +263,7 @@ namespace BRIVONOR.Toolchain.Extension.Services.Wasm
         private void ScriptManagerNormalMsgBackEvent(byte[] data)
         {
             _logger.Debug("Normal msg:" + CommPlugin.DataUtil.BytesToHexString(data));
-            _service.DataBackEvent(this, CommPlugin.UIMessageUtil.PackResponse(_service.ServiceId, (ushort)Functionalities.COMMON_MSG, CommPlugin.UIMessageUtil.RES_OK, true, data));
+            _service.DataBackEvent(this, CommPlugin.UIMessageUtil.PackResponse(_service.ServiceId, (ushort)MessageType.NormalInfoData, CommPlugin.UIMessageUtil.RES_OK, true, data));
         }
 
         /// <summary>
@@ -273,7 +273,7 @@ namespace BRIVONOR.Toolchain.Extension.Services.Wasm
         private void ScriptManagerDebugMsgBackEvent(byte[] data)
         {
             _logger.Debug("Debug msg:" + CommPlugin.DataUtil.BytesToHexString(data));
-            _service.DataBackEvent(this, CommPlugin.UIMessageUtil.PackResponse(_service.ServiceId, (ushort)Functionalities.DEBUG_MSG, CommPlugin.UIMessageUtil.RES_OK, true, data));
+            _service.DataBackEvent(this, CommPlugin.UIMessageUtil.PackResponse(_service.ServiceId, (ushort)MessageType.DebugInfoData, CommPlugin.UIMessageUtil.RES_OK, true, data));
         }
 
         /// <summary>

@@ -368,6 +368,16 @@ namespace BRIVONOR.Toolchain.Extension.Services.Wasm.Data
         ComPortStatus = 15,
   }
 
+  /// <summary>
+  /// The portStatus carried in ComPortStatusR.
+  /// </summary>
+  [global::ProtoBuf.ProtoContract()]
+  public enum ComPortStatusType
+  {
+        DISCONNECTED = 0,
+        RECONNECTED = 1,
+  }
+
 }
 
 #pragma warning restore CS1591, CS0612, CS3021
