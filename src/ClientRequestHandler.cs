@@ -304,7 +304,7 @@ namespace BRIVONOR.Toolchain.Extension.Services.Wasm
             {
                 AddScriptS addScriptS = CommPlugin.DataUtil.ProtoBufDeserialize<AddScriptS>(request.Data);
                 AddScriptDeviceS addScriptDevcieS;
-                if (WasmMessageUtil.PackAddScriptDeviceS(addScriptS, out addScriptDevcieS, out errMsg))
+                if (WasmMessageUtil.PackAddScriptDeviceS(addScriptS, out addScriptDevcieS, out errMsg) && addScriptDevcieS != null)
                 {
                     CommPlugin.Data.UIRequest devicRrequest = new CommPlugin.Data.UIRequest();
                     devicRrequest.serviceId = request.serviceId;

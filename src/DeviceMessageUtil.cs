@@ -14,7 +14,7 @@ namespace BRIVONOR.Toolchain.Extension.Services.Wasm
     {
         /*
         * valid messages processed by host
-        * [[W[ + MessageType enum + INT_HexFormat(4byte) + PB_Structure + BRIVONOR.]]]
+        * [[W[ + MessageType enum + INT_HexFormat(4byte) + PB_Structure + BRIV (the first EndBodySize bytes of EndBody)]]]
         */
         public enum ParseCode
         {
@@ -107,7 +107,7 @@ namespace BRIVONOR.Toolchain.Extension.Services.Wasm
         }
 
         /*
-        * [[W[ + MessageType enum + INT_HexFormat(4byte) + PB_Structure + BRIVONOR.]]]
+        * [[W[ + MessageType enum + INT_HexFormat(4byte) + PB_Structure + BRIV (the first EndBodySize bytes of EndBody)]]]
         */
         public static void AddHeadBody(byte messageType, byte[] data, int length, ref byte[] rtnData, ref int rtnLength)
         {
@@ -125,7 +125,7 @@ namespace BRIVONOR.Toolchain.Extension.Services.Wasm
             Array.Copy(data, 0, rtnData, curPos, length);
             curPos += length;
 
-            Array.Copy(EndBody, 0, rtnData, curPos, EndBody.Length);
+            Array.Copy(EndBody, 0, rtnData, curPos, EndBodySize);
 
             rtnLength = rtnData.Length;
         }
@@ -163,7 +163,7 @@ namespace BRIVONOR.Toolchain.Extension.Services.Wasm
 			return type == MessageType.GetScriptsList || type == MessageType.AddScript || type == MessageType.RunScript;
         }
         /*
-        * [[W[ + MessageType enum + INT_HexFormat(4byte) + PB_Structure + BRIVONOR.]]]
+        * [[W[ + MessageType enum + INT_HexFormat(4byte) + PB_Structure + BRIV (the first EndBodySize bytes of EndBody)]]]
         */
         public static ParseCode ParseHeadBody(byte[] data, out byte[] backData, out byte[] lastData, ref MessageType featureCode)
         {
