@@ -128,6 +128,7 @@ namespace BRIVONOR.Toolchain.Extension.Services.Wasm
                 {
                     this._comStatus = false;
                     System.Threading.Thread.Sleep(1500);
+                    this._threadMonitorCom?.Join();
                     this._comStatus = true;
                     this._threadMonitorCom = new System.Threading.Thread(ComStatusDoThread);
                     this._threadMonitorCom.Start();

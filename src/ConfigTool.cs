@@ -67,12 +67,15 @@ namespace BRIVONOR.Toolchain.Extension.Services.Wasm
             else
             {
                 _logger.Error("Not found " + _iniPath + ", then not load it!");
+                _xmlEle = new XElement("System");
             }
         }
 
         public void SetOfflineParam(int width, int height, int size)
         {
             XElement xmlEle = _xmlEle.Element(OFFTITILE);
+            if (xmlEle == null)
+                _xmlEle.Add(xmlEle = new XElement(OFFTITILE, new XElement("width"), new XElement("height"), new XElement("size")));
 
             xmlEle.Element("width").SetValue(width);
             xmlEle.Element("height").SetValue(height);
@@ -86,6 +89,8 @@ namespace BRIVONOR.Toolchain.Extension.Services.Wasm
         public void SetOnlineParam(int width, int height, int size)
         {
             XElement xmlEle = _xmlEle.Element(ONLINETITLE);
+            if (xmlEle == null)
+                _xmlEle.Add(xmlEle = new XElement(ONLINETITLE, new XElement("width"), new XElement("height"), new XElement("size")));
 
             xmlEle.Element("width").SetValue(width);
             xmlEle.Element("height").SetValue(height);

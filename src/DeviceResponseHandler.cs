@@ -63,6 +63,9 @@ namespace BRIVONOR.Toolchain.Extension.Services.Wasm
         private void ConnecterCloseEvent(string closeParam)
         {
             _dataModel = DeviceMessageUtil.StreamModel.NORMAl_MODEL;
+            _modelTimer.Stop();
+            _saveLastData.Clear();
+            _funcBase64Byte.Clear();
         }
 
         public void ConnecterReceivedEvent(object sender, byte[] data)
@@ -177,10 +180,13 @@ namespace BRIVONOR.Toolchain.Extension.Services.Wasm
 
         private void ChangeToRightModel(object sender, ElapsedEventArgs e)
         {
-            _dataModel = DeviceMessageUtil.StreamModel.NORMAl_MODEL;
-            _logger.Info("on time change");
-            _logger.Debug("time over:" + CommPlugin.DataUtil.BytesToHexString(_funcBase64Byte.ToArray()));
-            _funcBase64Byte.Clear();
+            lock (_lockObject)
+            {
+                _dataModel = DeviceMessageUtil.StreamModel.NORMAl_MODEL;
+                _logger.Info("on time change");
+                _logger.Debug("time over:" + CommPlugin.DataUtil.BytesToHexString(_funcBase64Byte.ToArray()));
+                _funcBase64Byte.Clear();
+            }
         }
 
         /// <summary>

@@ -60,8 +60,18 @@ namespace WasmService.Tests
             Assert.Contains("expected ';'", Client.Error(broken).message);
         }
 
+        private static void AssertCalibrationSaved(ConfigTool config, string path)
+        {
+            config.SetOfflineParam(20, 11, 40);
+            config.SetOnlineParam(7, 5, 30);
+
+            var xml = XElement.Load(path);
+            Assert.Equal(new[] { "20", "11", "40" }, xml.Element("OfflineCalibration").Elements().Select(e => e.Value));
+            Assert.Equal(new[] { "7", "5", "30" }, xml.Element("OnlineCalibration").Elements().Select(e => e.Value));
+        }
+
         [Fact]
-        public void CalibrationIsWrittenToSystemXml()
+        public void CalibrationIsWrittenToSystemXmlEvenWhenItIsMissing()
         {
             var config = ConfigTool.GetInstance();
             string path = AppContext.BaseDirectory + "/Config/system.xml";
@@ -69,15 +79,15 @@ namespace WasmService.Tests
             int[] online = { config.OnlineWidth, config.OnlineHeight, config.OnlineSize };
             try
             {
-                config.SetOfflineParam(20, 11, 40);
-                config.SetOnlineParam(7, 5, 30);
+                AssertCalibrationSaved(config, path);
 
-                var xml = XElement.Load(path);
-                Assert.Equal(new[] { "20", "11", "40" }, xml.Element("OfflineCalibration").Elements().Select(e => e.Value));
-                Assert.Equal(new[] { "7", "5", "30" }, xml.Element("OnlineCalibration").Elements().Select(e => e.Value));
+                File.Move(path, path + ".bak");
+                AssertCalibrationSaved((ConfigTool)Activator.CreateInstance(typeof(ConfigTool), true), path);
             }
             finally
             {
+                if (File.Exists(path + ".bak"))
+                    File.Move(path + ".bak", path, true);
                 config.SetOfflineParam(offline[0], offline[1], offline[2]);
                 config.SetOnlineParam(online[0], online[1], online[2]);
             }
