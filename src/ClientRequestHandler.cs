@@ -19,7 +19,7 @@ namespace BRIVONOR.Toolchain.Extension.Services.Wasm
         private CommPlugin.Service _service = null;
         private Connecter _connect= null;
         static readonly ILog _logger = LogManager.GetLogger(typeof(ClientRequestHandler));
-        private bool _comStatus;
+        private bool _isMonitoringCom;
         private Thread _threadMonitorCom;
         List<FunctionIndex> _kernelFunList = new List<FunctionIndex>();
         public ClientRequestHandler(CommPlugin.Service service, Connecter connect)
@@ -38,8 +38,8 @@ namespace BRIVONOR.Toolchain.Extension.Services.Wasm
 
         private void ComStatusDoThread(object obj)
         {
-            bool comStauts = false;
-            while (_comStatus)
+            bool isPortLost = false;
+            while (_isMonitoringCom)
             {
                 System.Threading.Thread.Sleep(1000);
                 {
@@ -48,7 +48,7 @@ namespace BRIVONOR.Toolchain.Extension.Services.Wasm
                         try
                         {
                             
-                            if (false==comStauts)
+                            if (false==isPortLost)
                             {
                                 
                                 string connectPort = _connect.GetOpenParam();
@@ -57,7 +57,7 @@ namespace BRIVONOR.Toolchain.Extension.Services.Wasm
                                 List<string> commList = SerialPortUtil.GetPortNames();
                                 if (commList.Contains(connectPort) == false)
                                 {
-                                    comStauts = true;
+                                    isPortLost = true;
                                     _connect.Close();
 
                                     byte[] data=null;
@@ -83,7 +83,7 @@ namespace BRIVONOR.Toolchain.Extension.Services.Wasm
                                     
                                     if (rlt)
                                     {
-                                        comStauts = false;
+                                        isPortLost = false;
 
                               
                                         byte[] data=null;
@@ -126,10 +126,10 @@ namespace BRIVONOR.Toolchain.Extension.Services.Wasm
                 _service.DataBackEvent(this, respond);
                 if (succ)
                 {
-                    this._comStatus = false;
+                    this._isMonitoringCom = false;
                     System.Threading.Thread.Sleep(1500);
                     this._threadMonitorCom?.Join();
-                    this._comStatus = true;
+                    this._isMonitoringCom = true;
                     this._threadMonitorCom = new System.Threading.Thread(ComStatusDoThread);
                     this._threadMonitorCom.Start();
                 }
@@ -162,7 +162,7 @@ namespace BRIVONOR.Toolchain.Extension.Services.Wasm
             {
                 _logger.Error("Close com port failed. ", e);
             }
-            _comStatus = false;
+            _isMonitoringCom = false;
         }
 
         public void GetComportListForClient(CommPlugin.Data.UIRequest request)
@@ -173,7 +173,7 @@ namespace BRIVONOR.Toolchain.Extension.Services.Wasm
                 _service.DataBackEvent(this, CommPlugin.UIMessageUtil.PackResponse(request, true, responseData));
         }
 
-        public void ComplieFileForClient(CommPlugin.Data.UIRequest request)
+        public void CompileFileForClient(CommPlugin.Data.UIRequest request)
         {
             bool succeed = false;
             string errMsg = "";
@@ -195,7 +195,7 @@ namespace BRIVONOR.Toolchain.Extension.Services.Wasm
                     File.Delete(wasmFile);
                 }
                 //构建命令
-                bool isCmdAvaliable = false;
+                bool isCmdAvailable = false;
                 string execCmd = CommPlugin.CommandUtil.IsWindows() ?
                     ConfigTool.GetInstance().WindowsCompileStr : ConfigTool.GetInstance().LinuxCompileStr;
                 if (execCmd.Contains(_WASM_IN_FLAG))
@@ -209,7 +209,7 @@ namespace BRIVONOR.Toolchain.Extension.Services.Wasm
                         execCmd = execCmd.Replace(_WASM_IN_FLAG, '\'' + comFileS.filePath.Replace("'", "'\\''") + '\'');
                     }
 
-                    isCmdAvaliable = true;
+                    isCmdAvailable = true;
                 }
                 if (execCmd.Contains(_WASM_OUT_FLAG))
                 {
@@ -222,16 +222,16 @@ namespace BRIVONOR.Toolchain.Extension.Services.Wasm
                         execCmd = execCmd.Replace(_WASM_OUT_FLAG, '\'' + wasmFile.Replace("'", "'\\''") + '\'');
                     }
 
-                    isCmdAvaliable = true;
+                    isCmdAvailable = true;
                 }
-                if (!isCmdAvaliable)
+                if (!isCmdAvailable)
                 {
                     errMsg = "Internal error, please check you compiler env or contact developer for help";
                     succeed = false;
                 }
 
                 //执行命令并等待完成
-                if (isCmdAvaliable)
+                if (isCmdAvailable)
                 {
                     string stdOutput = "";
                     string errOutput = "";
@@ -304,17 +304,17 @@ namespace BRIVONOR.Toolchain.Extension.Services.Wasm
             try
             {
                 AddScriptS addScriptS = CommPlugin.DataUtil.ProtoBufDeserialize<AddScriptS>(request.Data);
-                AddScriptDeviceS addScriptDevcieS;
-                if (WasmMessageUtil.PackAddScriptDeviceS(addScriptS, out addScriptDevcieS, out errMsg) && addScriptDevcieS != null)
+                AddScriptDeviceS addScriptDeviceS;
+                if (WasmMessageUtil.PackAddScriptDeviceS(addScriptS, out addScriptDeviceS, out errMsg) && addScriptDeviceS != null)
                 {
-                    CommPlugin.Data.UIRequest devicRrequest = new CommPlugin.Data.UIRequest();
-                    devicRrequest.serviceId = request.serviceId;
-                    devicRrequest.functionId = request.functionId;
-                    devicRrequest.messageId = request.messageId;
-                    byte[] dataBytes = CommPlugin.DataUtil.ProtoBufSerialize(addScriptDevcieS);
-                    devicRrequest.Data = dataBytes;
-                    devicRrequest.dataLength = devicRrequest.Data.Length;
-                    RedirectToDevice(devicRrequest);
+                    CommPlugin.Data.UIRequest deviceRequest = new CommPlugin.Data.UIRequest();
+                    deviceRequest.serviceId = request.serviceId;
+                    deviceRequest.functionId = request.functionId;
+                    deviceRequest.messageId = request.messageId;
+                    byte[] dataBytes = CommPlugin.DataUtil.ProtoBufSerialize(addScriptDeviceS);
+                    deviceRequest.Data = dataBytes;
+                    deviceRequest.dataLength = deviceRequest.Data.Length;
+                    RedirectToDevice(deviceRequest);
                 }
             }
             catch (Exception e)
@@ -429,10 +429,10 @@ namespace BRIVONOR.Toolchain.Extension.Services.Wasm
                         while (sr.Peek() != -1)
                         {
                             str = sr.ReadLine();
-                            FunctionIndex new_fun = new FunctionIndex();
-                            new_fun.Index = i++;
-                            new_fun.functionName = str;
-                            _kernelFunList.Add(new_fun);
+                            FunctionIndex newFun = new FunctionIndex();
+                            newFun.Index = i++;
+                            newFun.functionName = str;
+                            _kernelFunList.Add(newFun);
                         }
                         sr.Close();
                         fs.Close();

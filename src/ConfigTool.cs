@@ -8,7 +8,7 @@ namespace BRIVONOR.Toolchain.Extension.Services.Wasm
     public class ConfigTool
     {
         static readonly ILog _logger = LogManager.GetLogger(typeof(ConfigTool));
-        private string _iniPath;
+        private string _xmlPath;
         private XElement _xmlEle;
 
         private static ConfigTool _configTool = null;
@@ -24,7 +24,7 @@ namespace BRIVONOR.Toolchain.Extension.Services.Wasm
         }
 
         static string LOGINTITLE = "Login";
-        static string OFFTITILE = "OfflineCalibration";
+        static string OFFTITLE = "OfflineCalibration";
         static string ONLINETITLE = "OnlineCalibration";
         static string COMPILE = "Compile";
         static string FUNCTIONLIST = "FunctionList";
@@ -58,24 +58,24 @@ namespace BRIVONOR.Toolchain.Extension.Services.Wasm
         private ConfigTool()
         {
             string exeDir = CommPlugin.AssemblyUtil.GetAssemblyOrignalPath();
-            _iniPath = exeDir + "/Config/system.xml";
+            _xmlPath = exeDir + "/Config/system.xml";
 
-            if (File.Exists(_iniPath))
+            if (File.Exists(_xmlPath))
             {
-                _xmlEle = XElement.Load(_iniPath);
+                _xmlEle = XElement.Load(_xmlPath);
             }
             else
             {
-                _logger.Error("Not found " + _iniPath + ", then not load it!");
+                _logger.Error("Not found " + _xmlPath + ", then not load it!");
                 _xmlEle = new XElement("System");
             }
         }
 
         public void SetOfflineParam(int width, int height, int size)
         {
-            XElement xmlEle = _xmlEle.Element(OFFTITILE);
+            XElement xmlEle = _xmlEle.Element(OFFTITLE);
             if (xmlEle == null)
-                _xmlEle.Add(xmlEle = new XElement(OFFTITILE, new XElement("width"), new XElement("height"), new XElement("size")));
+                _xmlEle.Add(xmlEle = new XElement(OFFTITLE, new XElement("width"), new XElement("height"), new XElement("size")));
 
             xmlEle.Element("width").SetValue(width);
             xmlEle.Element("height").SetValue(height);
@@ -83,7 +83,7 @@ namespace BRIVONOR.Toolchain.Extension.Services.Wasm
             OffWidth = width;
             OffHeight = height;
             OffSize = size;
-            _xmlEle.Save(_iniPath);
+            _xmlEle.Save(_xmlPath);
         }
 
         public void SetOnlineParam(int width, int height, int size)
@@ -98,12 +98,12 @@ namespace BRIVONOR.Toolchain.Extension.Services.Wasm
             OnlineWidth = width;
             OnlineHeight = height;
             OnlineSize = size;
-            _xmlEle.Save(_iniPath);
+            _xmlEle.Save(_xmlPath);
         }
 
         private void Init()
         {
-            if (File.Exists(this._iniPath))
+            if (File.Exists(this._xmlPath))
             {
                 try
                 {
@@ -119,12 +119,12 @@ namespace BRIVONOR.Toolchain.Extension.Services.Wasm
                     }
 
                     //离线
-                    XElement offineXmlEle = _xmlEle.Element(OFFTITILE);
-                    if (offineXmlEle != null)
+                    XElement offlineXmlEle = _xmlEle.Element(OFFTITLE);
+                    if (offlineXmlEle != null)
                     {
-                        OffWidth = Convert.ToInt32(offineXmlEle.Element("width").Value);
-                        OffHeight = Convert.ToInt32(offineXmlEle.Element("height").Value);
-                        OffSize = Convert.ToInt32(offineXmlEle.Element("size").Value);
+                        OffWidth = Convert.ToInt32(offlineXmlEle.Element("width").Value);
+                        OffHeight = Convert.ToInt32(offlineXmlEle.Element("height").Value);
+                        OffSize = Convert.ToInt32(offlineXmlEle.Element("size").Value);
                     }
                     else
                     {
@@ -172,7 +172,7 @@ namespace BRIVONOR.Toolchain.Extension.Services.Wasm
                 }
                 catch (Exception e)
                 {
-                    _logger.Error("Load file " + _iniPath + " failed!", e);
+                    _logger.Error("Load file " + _xmlPath + " failed!", e);
                     throw e;
                 }
             }

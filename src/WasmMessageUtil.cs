@@ -22,9 +22,9 @@ namespace BRIVONOR.Toolchain.Extension.Services.Wasm
             GetComListR uiResponse = new GetComListR();
             // Count is set separately from Items, so the receiver gets both.
             uiResponse.Count = portList.Count;
-            foreach (var porn in portList)
+            foreach (var portName in portList)
             {
-                uiResponse.Items.Add(porn);
+                uiResponse.Items.Add(portName);
             }
 
             using (MemoryStream ms = new MemoryStream())
@@ -167,12 +167,12 @@ namespace BRIVONOR.Toolchain.Extension.Services.Wasm
         /// <summary>
         /// The deserialization exception is rethrown without being logged here.
         /// </summary>
-        public static void ParseFunctionList(byte[] data, ref string searchTest, ref int eachCount, ref int pageNumber)
+        public static void ParseFunctionList(byte[] data, ref string searchText, ref int eachCount, ref int pageNumber)
         {
             try
             {
                 var parsed = Serializer.Deserialize<GetFunctionListS>(new MemoryStream(data));
-                searchTest = parsed.searchText;
+                searchText = parsed.searchText;
                 eachCount = parsed.eachCount;
                 pageNumber = parsed.pageNumber;
             }

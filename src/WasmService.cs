@@ -78,7 +78,7 @@ namespace BRIVONOR.Toolchain.Extension.Services.Wasm
                     }
                 case MessageType.CompileFile:
                     {
-                        _clientRequestHandler.ComplieFileForClient(uiRequest);
+                        _clientRequestHandler.CompileFileForClient(uiRequest);
                         break;
                     }
                 // Scripts-list and run requests are forwarded unchanged. An add-script request
