@@ -77,7 +77,7 @@ namespace BRIVONOR.Toolchain.Extension.Services.Wasm
                                 if (SerialPortUtil.GetPortNames().Contains(connectPort))
                                 {
 
-                                    bool rlt = _connect.Open(connectPort, Toolchain.IO.Models.ConnectType.TYPE_SERIALPORT) == 0 ? true : false;
+                                    bool rlt = _connect.Open(connectPort, Toolchain.IO.Models.ConnectType.TYPE_SERIALPORT) == 0;
                                   
                                     Console.WriteLine("get do result" + rlt);
                                     
@@ -112,7 +112,7 @@ namespace BRIVONOR.Toolchain.Extension.Services.Wasm
             {
                 bool succ = false;
                 OpenComPortS portS = CommPlugin.DataUtil.ProtoBufDeserialize<OpenComPortS>(request.Data);
-                succ = (_connect.Open(portS.portName, Toolchain.IO.Models.ConnectType.TYPE_SERIALPORT) == 0 ? true : false);
+                succ = _connect.Open(portS.portName, Toolchain.IO.Models.ConnectType.TYPE_SERIALPORT) == 0;
                 CommPlugin.Data.UIResponse respond;
                 if (succ == false)
                     respond = CommPlugin.UIMessageUtil.PackResponse(request, succ,
@@ -311,8 +311,7 @@ namespace BRIVONOR.Toolchain.Extension.Services.Wasm
                     deviceRequest.serviceId = request.serviceId;
                     deviceRequest.functionId = request.functionId;
                     deviceRequest.messageId = request.messageId;
-                    byte[] dataBytes = CommPlugin.DataUtil.ProtoBufSerialize(addScriptDeviceS);
-                    deviceRequest.Data = dataBytes;
+                    deviceRequest.Data = CommPlugin.DataUtil.ProtoBufSerialize(addScriptDeviceS);
                     deviceRequest.dataLength = deviceRequest.Data.Length;
                     RedirectToDevice(deviceRequest);
                 }
@@ -372,7 +371,7 @@ namespace BRIVONOR.Toolchain.Extension.Services.Wasm
                 }
             }
             //所有页数
-            int pageCount = (int)Math.Ceiling((double)filterList.Count / (double)getFunctionListS.eachCount);
+            int pageCount = (int)Math.Ceiling((double)filterList.Count / getFunctionListS.eachCount);
 
             //检测页码是否越界，溢出修改为最大页码
             int reqPageNum = getFunctionListS.pageNumber;

@@ -29,15 +29,15 @@ namespace BRIVONOR.Toolchain.Extension.Services.Wasm
         /// </summary>
         public enum StreamModel : byte
         {
-            NORMAl_MODEL = (byte)'I',
-            DEBUG_MODEL = (byte)'D',
-            FUN_MODEL = (byte)'F'
+            NORMAl_MODEL = IByte,
+            DEBUG_MODEL = DByte,
+            FUN_MODEL = FRecvByte
         }
 
-        private static byte[] NormalVt = { 27, (byte)'[', (byte)'I', (byte)']' };
-        private static byte[] DebugVt = { 27, (byte)'[', (byte)'D', (byte)']' };
-        private static byte[] FuncVt = { 27, (byte)'[', (byte)'F', (byte)']' };
-        private static byte[] FirstHead = { 27, (byte)'[', (byte)'W', (byte)']' };
+        private static byte[] NormalVt = { StartByte, SecondByte, IByte, FourthByte };
+        private static byte[] DebugVt = { StartByte, SecondByte, DByte, FourthByte };
+        private static byte[] FuncVt = { StartByte, SecondByte, FRecvByte, FourthByte };
+        private static byte[] FirstHead = { StartByte, SecondByte, FSendByte, FourthByte };
         private static byte[] EndBody = Encoding.ASCII.GetBytes("BRIVONOR.");
         /// <summary>
         /// Size of the parts around the body that ParseHeadBody expects: a type byte, a 3-byte
@@ -116,7 +116,7 @@ namespace BRIVONOR.Toolchain.Extension.Services.Wasm
             byte[] len = new byte[4];
             SetBodyCommandAndLength(len, messageType, length);
 
-            Array.Copy(FirstHead, 0, rtnData, curPos, len.Length);
+            Array.Copy(FirstHead, 0, rtnData, curPos, FirstHead.Length);
             curPos += FirstHead.Length;
 
             Array.Copy(len, 0, rtnData, curPos, len.Length);
@@ -298,14 +298,14 @@ namespace BRIVONOR.Toolchain.Extension.Services.Wasm
                     int res = -1;
                     switch (data[i + 2])
                     {
-                        case (byte)'I':
-                            res = 'I';
+                        case IByte:
+                            res = IByte;
                             break;
-                        case (byte)'D':
-                            res = 'D';
+                        case DByte:
+                            res = DByte;
                             break;
-                        case (byte)'F':
-                            res = 'F';
+                        case FRecvByte:
+                            res = FRecvByte;
                             break;
                         default:
                             break;
@@ -315,7 +315,7 @@ namespace BRIVONOR.Toolchain.Extension.Services.Wasm
                     {
                         DatasArray array = new DatasArray();
                         array.Start = i + 4;
-                        array.Model = (StreamModel)(byte)res;
+                        array.Model = (StreamModel)res;
                         datasArray.Add(array);
                     }
                 }

@@ -51,7 +51,7 @@ namespace BRIVONOR.Toolchain.Extension.Services.Wasm
             _logger.Debug(string.Format("FTimeoutSec is set to {0}.", requestedMaxFTimeoutSec));
             _modelTimer.AutoReset = false;
             _modelTimer.Enabled = false;
-            _modelTimer.Interval = (double)requestedMaxFTimeoutSec * 1000;
+            _modelTimer.Interval = requestedMaxFTimeoutSec * 1000;
         }
         public void Init()
         {
@@ -76,7 +76,7 @@ namespace BRIVONOR.Toolchain.Extension.Services.Wasm
             //将上次尾部剩余的基础头拼接到最前面
             if (_saveLastData.Count != 0)
             {
-                listTmpDatas.AddRange(_saveLastData.ToArray());
+                listTmpDatas.AddRange(_saveLastData);
                 listTmpDatas.AddRange(data);
 
                 _logger.Info(string.Format("add head body size:{0}", _saveLastData.Count));
@@ -196,7 +196,7 @@ namespace BRIVONOR.Toolchain.Extension.Services.Wasm
         private bool ParseFunctionData()
         {
             byte[] base64FunResponse = _funcBase64Byte.ToArray();
-            byte[] decodedFunResponse = CommPlugin.DataUtil.DecodeBase64(_funcBase64Byte.ToArray());
+            byte[] decodedFunResponse = CommPlugin.DataUtil.DecodeBase64(base64FunResponse);
 
             if (decodedFunResponse == null)
             {

@@ -5,7 +5,6 @@ using System.Linq;
 using MessageType = BRIVONOR.Toolchain.Extension.Services.Wasm.Data.MessageType;
 using ProtoBuf;
 using BRIVONOR.Toolchain.Extension.Services.Wasm.Data;
-using BRIVONOR.Toolchain.Extension.Services.Wasm;
 using log4net;
 
 namespace BRIVONOR.Toolchain.Extension.Services.Wasm
